@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace ZeroTrace;
+
+public partial class App : Application
+{
+}
