@@ -13,7 +13,7 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace ZeroTrace;
+namespace ZeroTrace.SecureDeletion;
 
 /// <summary>
 /// Selects the number of passes and their byte patterns, both per file in WipeFileAsync and per
