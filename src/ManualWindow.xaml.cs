@@ -1,5 +1,5 @@
 /*
- * Manual window with an empty layout, shown modally from MainWindow.
+ * Manual window, shown modally from MainWindow; its text is laid out in ManualWindow.xaml.
  */
 using System.Windows;
 using System.Windows.Markup;
