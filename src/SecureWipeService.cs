@@ -242,15 +242,21 @@ public static class SecureWipeService
             // recursion below.
             files = Directory.GetFiles(directoryPath);
         }
-        catch (Exception)
+        catch (DirectoryNotFoundException)
         {
-            // Directory might not be accessible or already deleted
+            // Directory already deleted; any other failure, such as denied access, reaches the caller
             files = Array.Empty<string>();
         }
 
         foreach (var file in files)
         {
             ct.ThrowIfCancellationRequested();
+            // A link is deleted as it is, so the file it points to is left alone.
+            if (new FileInfo(file).LinkTarget != null)
+            {
+                File.Delete(file);
+                continue;
+            }
             
             await WipeFileAsync(file, method, ct, f => 
             {
@@ -265,7 +271,7 @@ public static class SecureWipeService
         {
             dirs = Directory.GetDirectories(directoryPath);
         }
-        catch (Exception)
+        catch (DirectoryNotFoundException)
         {
             dirs = Array.Empty<string>();
         }
@@ -273,6 +279,13 @@ public static class SecureWipeService
         foreach (var dir in dirs)
         {
             ct.ThrowIfCancellationRequested();
+            // A symbolic link or junction is removed as a link and not followed, so nothing
+            // outside the chosen folder is wiped.
+            if (new DirectoryInfo(dir).LinkTarget != null)
+            {
+                Directory.Delete(dir);
+                continue;
+            }
             currentProcessed = await WipeDirectoryAsync(dir, method, currentProcessed, totalFiles, progressCallback, ct);
         }
 
@@ -284,7 +297,7 @@ public static class SecureWipeService
         }
         catch (Exception)
         {
-            // Could not delete folder (might have failed files inside), ignore
+            // Could not delete folder (something was added to it or it is in use), ignore
         }
 
         return currentProcessed;
@@ -292,8 +305,8 @@ public static class SecureWipeService
 
     /// <summary>
     /// Reports the file and then deletes it. On cancellation it deletes the file without finishing
-    /// the passes and rethrows, which stops the whole wipe. Any other failure is swallowed, so the
-    /// file is skipped without being counted.
+    /// the passes and rethrows, which stops the whole wipe. A file that is already gone is skipped
+    /// without being counted; any other failure reaches the caller and stops the wipe.
     /// </summary>
     private static async Task WipeFileAsync(string filePath, WipeMethod method, CancellationToken ct, Action<string> fileProcessedCallback)
     {
@@ -345,7 +358,7 @@ public static class SecureWipeService
             try { File.Delete(filePath); } catch { }
             throw;
         }
-        catch (Exception)
+        catch (FileNotFoundException)
         {
         }
     }

@@ -70,6 +70,35 @@ public sealed class SecureWipeServiceTests : IDisposable
     }
 
     [Fact]
+    public async Task WipePaths_DeletesLinksInAFolderButNotWhatTheyPointTo()
+    {
+        var outsideFile = WriteFile(Path.Combine("outside", "keep.txt"), new byte[] { 7 });
+        var folder = Path.Combine(_root, "folder");
+        Directory.CreateDirectory(folder);
+        Directory.CreateSymbolicLink(Path.Combine(folder, "dirlink"), Path.Combine(_root, "outside"));
+        File.CreateSymbolicLink(Path.Combine(folder, "filelink.txt"), outsideFile);
+
+        await SecureWipeService.WipePathsAsync(new List<string> { folder }, WipeMethod.Fast, (_, _) => { });
+
+        Assert.False(Directory.Exists(folder));
+        Assert.Equal(new byte[] { 7 }, File.ReadAllBytes(outsideFile));
+    }
+
+    [Fact]
+    public async Task WipePaths_ThrowsWhenAFileCannotBeOverwritten()
+    {
+        var file = WriteFile("locked.txt", new byte[] { 5 });
+
+        using (new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.None))
+        {
+            await Assert.ThrowsAsync<IOException>(() =>
+                SecureWipeService.WipePathsAsync(new List<string> { file }, WipeMethod.Fast, (_, _) => { }));
+        }
+
+        Assert.Equal(new byte[] { 5 }, File.ReadAllBytes(file));
+    }
+
+    [Fact]
     public async Task WipePaths_StopsWhenCancelled()
     {
         var first = WriteFile("first.txt", new byte[] { 1 });
