@@ -366,10 +366,25 @@ public partial class MainWindow : Window
         // current free space for the prompt.
         var drivePath = selectedDrive.Tag as string;
         var driveInfo = new DriveInfo(drivePath!);
+        long freeSpace;
+        try
+        {
+            freeSpace = driveInfo.AvailableFreeSpace;
+        }
+        catch (Exception ex)
+        {
+            // The drive may have been ejected or become not ready since the list was built.
+            MessageBox.Show(
+                "Enheten kunde inte läsas:\n" + ex.Message,
+                "Fel",
+                MessageBoxButton.OK,
+                MessageBoxImage.Error);
+            return;
+        }
 
         var result = MessageBox.Show(
             $"Du är på väg att skriva över allt ledigt utrymme på {drivePath}\n" +
-            $"({FormatBytes(driveInfo.AvailableFreeSpace)} ledigt)\n\n" +
+            $"({FormatBytes(freeSpace)} ledigt)\n\n" +
             "Detta kan ta mycket lång tid beroende på storlek och hastighet.\n" +
             "Inga befintliga filer påverkas.\n\n" +
             "Vill du fortsätta?",
