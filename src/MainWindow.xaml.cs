@@ -200,15 +200,15 @@ public partial class MainWindow : Window
                 if (!_selectedPaths.Contains(path))
                 {
                     _selectedPaths.Add(path);
-                    var displayName = System.IO.Path.GetFileName(path);
-                    if (System.IO.Directory.Exists(path))
+                    var displayName = Path.GetFileName(path);
+                    if (Directory.Exists(path))
                     {
                         try
                         {
                             // Counts files in all subfolders only for the label. An access error
                             // anywhere below lands in the catch, and the label then leaves out the
                             // count.
-                            var fileCount = System.IO.Directory.GetFiles(path, "*", System.IO.SearchOption.AllDirectories).Length;
+                            var fileCount = Directory.GetFiles(path, "*", SearchOption.AllDirectories).Length;
                             displayName += $"  (Mapp — {fileCount} filer)";
                         }
                         catch (Exception)
