@@ -2,7 +2,6 @@
  * Manual window, shown modally from MainWindow; its text is laid out in ManualWindow.xaml.
  */
 using System.Windows;
-using System.Windows.Markup;
 
 namespace ZeroTrace;
 
